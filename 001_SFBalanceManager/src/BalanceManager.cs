@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -17,7 +17,6 @@ using Common.Model;
 using Common.Model.Filter;
 using DbManager;
 using DbManager.DbOperatons;
-using DbManager.Extensions;
 using DbManager.Interfaces;
 using StandardHelper.Helper;
 

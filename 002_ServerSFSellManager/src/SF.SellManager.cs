@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Common.FunctionsHelper;
-using DbManager.DbCash;
+using DbManager.Enum;
 using DbManager.DbOperatons;
 using DbManager.Posware;
-using StandardHelper.Extensions;
 using Z.EntityFramework.Extensions;
 using PoswareManut = DbManager.Posware.PoswareManutenzioni;
 

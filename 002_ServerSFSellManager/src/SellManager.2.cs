@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DbCashManager;
+using Microsoft.EntityFrameworkCore;
 
 namespace Server.SF_SellManager
 {

@@ -1,5 +1,5 @@
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using DbManager.DbOperatons;
 using Z.EntityFramework.Extensions;
@@ -16,6 +16,7 @@ namespace Server.SF_SellManager
         /// </summary>
         public void ConsumeCouponCart()
         {
+            using var db = new DatabaseEntities(true, 180);
             // One timestamp for every update, so a row whose ValidTo equals now is neither
             // reactivated nor expired.
             var now = DateTime.Now.Ticks;
@@ -32,6 +33,7 @@ namespace Server.SF_SellManager
 
         public void GiftCardManagerCloseAllGift()
         {
+            using var db = new DatabaseEntities(true, 180);
             var now = DateTime.Now.Ticks;
             db.GiftCards.AsNoTracking().Where(w => !w.Closed && w.Expired && w.ValidityTo > now && w.ValidityFrom < now).UpdateFromQuery(u => new GiftCards() { Expired = false, UpdateDate = now }); //scadute devo riattivare
             db.GiftCards.AsNoTracking().Where(w => !w.Closed && !w.Expired && w.ValidityTo < now).UpdateFromQuery(u => new GiftCards() { Closed = false, Expired = true, UpdateDate = now });//scadute per data disattivo

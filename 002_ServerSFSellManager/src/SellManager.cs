@@ -10,12 +10,10 @@ using DbManager;
 using DbManager.DbOperatons;
 using DbManager.Interfaces;
 using DbManager.PATCH;
-using DbManager.TryPing;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using System.Data.Entity;
-using System.Data.Entity.Validation;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
@@ -45,10 +43,6 @@ namespace Server.SF_SellManager
         private readonly Dictionary<string, DateTime> _avvisiPosware = new Dictionary<string, DateTime>();
 
         private Dictionary<int, DbManager.Posware.PoswareDestinazionePagamento> _pagamentiPosware;
-        private Dictionary<string, ArticoloPosware> _articoliPosware;
-        private Dictionary<int, ArticoloPosware> _repartiPosware;
-        private List<BilanciaPosware> _bilancePosware;
-        private Dictionary<string, long> _codiciInterniPosware;
         private System.Func<bool, DatabaseEntities> _dbPosware;
 
         protected override void OnStartup()
@@ -56,6 +50,7 @@ namespace Server.SF_SellManager
             // The registers are loaded before the loop starts, because checkSell reads
             // _cashBarriers on its first pass.
             initCashBarrier();
+            _dbPosware = noTracking => new DatabaseEntities(noTracking, 180);
             _continue = true;            
             DbManager.DbManager.Instance(out _dbServerConfig, out _dbCashBarrier, out _dbDocuments, out _dbItems, out _dbNumeration);
             _serverConfig = _dbServerConfig.GetServerConfig();
@@ -240,7 +235,7 @@ namespace Server.SF_SellManager
             return DbManager.DbManager.ExecuteTransaction(db, executeTransaction =>
             {
                 // When the till has no tickets, Max returns null and nothing is imported.
-                long? maxOpId = cash != null ? cashDb.Tickets.Max(s => s.ID) : 0;
+                long? maxOpId = cash != null ? cashDb.Tickets.Max(s => (long?)s.ID) : 0;
                 if (maxOpId != null && maxOpId > 0)
                 {
                     long[] ticketOpIDs = null;
@@ -276,7 +271,7 @@ namespace Server.SF_SellManager
                                     // only the notification is skipped, and the call still reports
                                     // progress.
                                     if (cashTicket.State == State.Online)
-                                        db.MyCRMNotification(System.Data.Entity.Core.EntityState.Added, System.Data.Entity.Core.EntityState.Detached, createTicketResult.Documents.Select(s => s.ID).ToArray(), new long[] { });
+                                        db.MyCRMNotification(Microsoft.EntityFrameworkCore.EntityState.Added, Microsoft.EntityFrameworkCore.EntityState.Detached, createTicketResult.Documents.Select(s => s.ID).ToArray(), new long[] { });
                                     else
                                         Logger.Error($"ATTENZIONE! Il venduto da importare {t.Code} dalla cassa '{cash.CashName}' non è importabile perchè la cassa relativa è disconnessa!");
 
@@ -435,7 +430,7 @@ namespace Server.SF_SellManager
                                 foreach (long id in cts.Select(s => s.TicketConsumer).Distinct())
                                 {
                                     long? ticketConsumerNo = cashDb.Tickets.AsNoTracking().Where(w => w.ID == id).Select(s => s.Code).SingleOrDefault();
-                                    long? idTicketConsumer = db.DocumentLines.Where(w => w.TicketNo == ticketConsumerNo && w.LineType == (int)ItemLineType.Normal).AsNoTracking().Select(s => s.ID).SingleOrDefault();
+                                    long? idTicketConsumer = db.DocumentLines.Where(w => w.TicketNo == ticketConsumerNo.ToString() && w.LineType == (int)ItemLineType.Normal).AsNoTracking().Select(s => s.ID).SingleOrDefault();
 
                                     if (idTicketConsumer != null)
                                     {
@@ -549,7 +544,7 @@ namespace Server.SF_SellManager
                     // The gift card cutoff is today's midnight, so only cards whose ValidTo lies
                     // before today are considered.
                     var dateCheck = new DateTime(dateTimeNow.Year, dateTimeNow.Month, dateTimeNow.Day).Date.Ticks;
-                    if (db.GiftCards.Where(w => w.Consumed == false && w.Expired != true && (w.ValidTo.HasValue && w.ValidTo < dateCheck && (w.ValidFrom == null || w.ValidFrom == 0 || w.ValidFrom > lastForceExpirationCoupon))).Any())
+                    if (db.GiftCards.Where(w => w.Closed == false && w.Expired != true && (w.ValidityTo.HasValue && w.ValidityTo < dateCheck && (w.ValidityFrom == null || w.ValidityFrom == 0 || w.ValidityFrom > lastForceExpirationCoupon))).Any())
                     {
                         try
                         {

@@ -229,13 +229,17 @@ namespace DbManager.DbOperatons
 {
     public partial class Coupons
     {
-        /// <summary>Marks as expired the coupons not consumed nor expired whose ValidTo is before the cutoff.</summary>
+        /// <summary>
+        /// Marks as expired the coupons not consumed nor expired that the sell manager's check selects: with a value
+        /// and no minimum total, ValidTo before the cutoff; of zero value with a minimum total, ValidTo up to the cutoff.
+        /// </summary>
         public static void ForceExpiredCoupons(long dateCheckTicks)
         {
             using (var db = new DatabaseEntities(true, 180))
             {
                 var now = DateTime.Now.Ticks;
-                db.Coupons.Where(c => c.Consumed != true && c.Expired != true && c.ValidTo < dateCheckTicks)
+                db.Coupons.Where(c => c.Consumed == false && c.Expired != true &&
+                                      ((c.Value >= 0 && c.MinTotal == 0 && c.ValidTo < dateCheckTicks) || (c.Value == 0 && c.MinTotal > 0 && c.ValidTo <= dateCheckTicks)))
                     .ExecuteUpdate(s => s.SetProperty(c => c.Expired, true).SetProperty(c => c.UpdateDate, now));
             }
         }

@@ -33,7 +33,7 @@ namespace Tests
 
         protected static void Sql(string database, string sql, Action<string> withFirstValue = null, params (string, object)[] values)
         {
-            using (var connection = new MySqlConnection($"Server=127.0.0.1;Database={database};User ID=erp;Password=erp;AllowUserVariables=true"))
+            using (var connection = new MySqlConnection($"Server=127.0.0.1;Database={database};User ID=erp;Password=erp"))
             using (var command = new MySqlCommand(sql, connection))
             {
                 foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value);

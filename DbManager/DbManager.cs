@@ -129,10 +129,13 @@ namespace DbManager
                     Active = b.Active,
                     SlaveBalance = b.SlaveBalance,
                     State = (State)(b.State ?? 0),
-                    Warehouse = b.Warehouses == null ? null : new WarehouseModel { ID = b.Warehouses.ID, ServerSlaveId = b.Warehouses.ServerSlaveID }
+                    Warehouse = warehouseModel(b.Warehouses)
                 }).ToArray();
             }
         }
+
+        internal static WarehouseModel warehouseModel(Warehouses warehouse) =>
+            warehouse == null ? null : new WarehouseModel { ID = warehouse.ID, ServerSlaveId = warehouse.ServerSlaveID };
 
         public bool InsertBag(BagModel[] bags)
         {
@@ -173,7 +176,7 @@ namespace DbManager
                     Enabled = c.Enabled,
                     State = (State)c.State,
                     _WarehouseId = c.WarehouseId,
-                    Warehouse = c.Warehouses == null ? null : new WarehouseModel { ID = c.Warehouses.ID, ServerSlaveId = c.Warehouses.ServerSlaveID }
+                    Warehouse = DbBalances.warehouseModel(c.Warehouses)
                 }).ToArray();
             }
         }

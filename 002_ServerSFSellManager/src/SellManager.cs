@@ -430,7 +430,7 @@ namespace Server.SF_SellManager
                                 foreach (long id in cts.Select(s => s.TicketConsumer).Distinct())
                                 {
                                     long? ticketConsumerNo = cashDb.Tickets.AsNoTracking().Where(w => w.ID == id).Select(s => s.Code).SingleOrDefault();
-                                    long? idTicketConsumer = db.DocumentLines.Where(w => w.TicketNo == ticketConsumerNo.ToString() && w.LineType == (int)ItemLineType.Normal).AsNoTracking().Select(s => s.ID).SingleOrDefault();
+                                    long? idTicketConsumer = db.DocumentLines.Where(w => w.TicketNo == ticketConsumerNo.ToString() && w.LineType == (int)ItemLineType.Normal).AsNoTracking().Select(s => (long?)s.ID).SingleOrDefault();
 
                                     if (idTicketConsumer != null)
                                     {

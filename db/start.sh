@@ -9,11 +9,17 @@ if ! command -v mariadbd >/dev/null; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
 fi
-if ! mariadb-admin ping --silent >/dev/null 2>&1; then
-  mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
-  setsid mysqld_safe >/dev/null 2>&1 < /dev/null &
-  for _ in $(seq 60); do mariadb-admin ping --silent >/dev/null 2>&1 && break; sleep 1; done
-fi
+# A server still starting or ending from an earlier run is waited for; it is started when none runs.
+log=/var/log/mysql/start.log
+for _ in $(seq 180); do
+  mariadb-admin ping --silent >/dev/null 2>&1 && break
+  if ! pgrep -x mariadbd >/dev/null && ! pgrep -x mysqld_safe >/dev/null; then
+    mkdir -p /run/mysqld /var/log/mysql && chown mysql:mysql /run/mysqld /var/log/mysql
+    setsid mysqld_safe --skip-syslog --log-error="$log" >/dev/null 2>&1 < /dev/null &
+  fi
+  sleep 1
+done
+mariadb-admin ping --silent >/dev/null 2>&1 || { echo "MariaDB did not start:"; tail -n 40 "$log"; exit 1; }
 mariadb <<'SQL'
 CREATE DATABASE IF NOT EXISTS erp;
 CREATE DATABASE IF NOT EXISTS till;

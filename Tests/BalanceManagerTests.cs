@@ -57,14 +57,16 @@ namespace Tests
             var wrongTotal = bag(_folder, "1043.box", "1:2100042001995:3*0", "TOTALE*600");
             var badLine = bag(_folder, "1044.box", "1:2100042001995*0", "TOTALE*597");
             var otherGroup = bag(_folder, "2045.box", "1:2100042001995:3*0", "TOTALE*597");
+            var totalWithoutStar = bag(_folder, "1046.box", "1:2100042001995:3*0", "TOTALE");
             Start(new BalanceManager());
 
-            WaitFor(() => File.Exists(archived(good)) && Directory.GetFiles(_folder, "*.err").Length == 2);
+            WaitFor(() => File.Exists(archived(good)) && Directory.GetFiles(_folder, "*.err").Length == 3);
             Assert.Equal(new[] { (42, 42, 1.99, 3, 1), (42, 7, 2.5, 1, 2) },
                 Read(db => db.Bags.OrderBy(b => b.Line).ToArray()).Select(b => (b.BagNo, b.Plu, b.Price, b.Multiplier, b.Line)));
-            Assert.False(File.Exists(wrongTotal) || File.Exists(badLine));
+            Assert.False(File.Exists(wrongTotal) || File.Exists(badLine) || File.Exists(totalWithoutStar));
             Assert.True(File.Exists(otherGroup));
-            Assert.Equal("1043.box", Read(db => db.Events.Single(e => e.HeaderKey == "BagProcessOnErrorHeader").HeaderParams));
+            Assert.Equal(new[] { "1043.box", "1044.box" },
+                Read(db => db.Events.Where(e => e.HeaderKey == "BagProcessOnErrorHeader").OrderBy(e => e.HeaderParams).Select(e => e.HeaderParams).ToArray()));
         }
 
         [Fact]
@@ -73,11 +75,15 @@ namespace Tests
             var hiperFolder = Path.Combine(_folder, "hiper");
             Add(scale("bizerba", BalanceBrand.Bizerba, _folder), scale("hiper", BalanceBrand.Hiper, hiperFolder));
             var good = bag(_folder, "9050.box", "1:2100042000000:2*250", "TOTALE*500");
+            var firstLineUnparsed = bag(_folder, "9051.box", "1:3100042000000:2*250", "TOTALE*500");
+            bag(_folder, "9052.box", "1:2100042000000:2*250", "TOTALE");
             var hiper = bag(hiperFolder, "1060.box", "1:2100042000000:2*250", "TOTALE*500");
             Start(new BalanceManager());
 
-            WaitFor(() => File.Exists(archived(good)));
+            WaitFor(() => File.Exists(archived(good)) && Directory.GetFiles(_folder, "*.err").Length == 2);
             Assert.Equal((50, 42, 2.5, 2), Read(db => db.Bags.Single()) is var b ? (b.BagNo, b.Plu, b.Price, b.Multiplier) : default);
+            Assert.False(File.Exists(archived(firstLineUnparsed)));
+            Assert.Equal("9051.box", Read(db => db.Events.Single(e => e.HeaderKey == "BagProcessOnErrorHeader").HeaderParams));
             Assert.True(File.Exists(hiper));
         }
 

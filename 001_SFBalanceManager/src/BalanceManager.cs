@@ -260,8 +260,8 @@ namespace SF.BalanceManager
 
                                     Logger.Error($"Import line '{s}' of BOX {fileInfo.Name} failed for invalid parsing");
 
-                                    // Stops reading lines. The file has already been renamed, and
-                                    // the total check below still runs on what was gathered.
+                                    // Stops reading lines. The file has already been renamed, so
+                                    // the total check below only raises the error event.
                                     break;
                                 }
                             }
@@ -287,7 +287,7 @@ namespace SF.BalanceManager
 
                 // The totals are doubles, so they are compared within a cent instead of for
                 // equality.
-                if (Math.Abs(totalFile - total) < 0.01)
+                if (File.Exists(fileInfo.FullName) && Math.Abs(totalFile - total) < 0.01)
                 {
                     DbManager.DbManager.Instance(out IDbBalances iDbBalances);
 
@@ -327,7 +327,8 @@ namespace SF.BalanceManager
                 }
                 else
                 {
-                    moveFileError(fileInfo.FullName);
+                    if (File.Exists(fileInfo.FullName))
+                        moveFileError(fileInfo.FullName);
 
                     Logger.Error($"Import BOX {fileInfo.Name} failed for invalid total");
 
@@ -346,9 +347,10 @@ namespace SF.BalanceManager
             catch (Exception ex)
             {
                 Logger.Error(ex);
-                // Any exception removes the file, so a file that throws is not read on the next
-                // pass.
-                File.Delete(fileInfo.FullName);
+                // Any exception sets the file aside as an error, so a file that throws is not read
+                // on the next pass.
+                if (File.Exists(fileInfo.FullName))
+                    moveFileError(fileInfo.FullName);
             }
          
         }
@@ -408,7 +410,8 @@ namespace SF.BalanceManager
                                 else
                                 {
                                     // An unparsed Bizerba line only stops reading. The file is not
-                                    // renamed here, and the total check still decides its fate.
+                                    // renamed here, and the total check still decides its fate: a
+                                    // bag with no line read is an error.
                                     break;
                                 }
                             }
@@ -432,7 +435,7 @@ namespace SF.BalanceManager
                     }
                 }
 
-                if (Math.Abs(totalFile - total) < 0.01)
+                if (bags.Count > 0 && File.Exists(fileInfo.FullName) && Math.Abs(totalFile - total) < 0.01)
                 {
                     DbManager.DbManager.Instance(out IDbBalances iDbBalances);
 
@@ -467,7 +470,8 @@ namespace SF.BalanceManager
                 }
                 else
                 {
-                    moveFileError(fileInfo.FullName);
+                    if (File.Exists(fileInfo.FullName))
+                        moveFileError(fileInfo.FullName);
 
                     Logger.Error($"Import BOX {fileInfo.Name} failed for invalid total");
 
@@ -488,7 +492,8 @@ namespace SF.BalanceManager
             catch (Exception ex)
             {
                 Logger.Error(ex);
-                File.Delete(fileInfo.FullName);
+                if (File.Exists(fileInfo.FullName))
+                    moveFileError(fileInfo.FullName);
             }
 
         }

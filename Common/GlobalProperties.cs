@@ -20,5 +20,7 @@ namespace Common.GlobalProperties
         public static ServerConfigProperty Instance() => _instance;
 
         public long LastForceCouponExpired { get; set; }
+
+        public long LastForceGiftCardExpired { get; set; }
     }
 }

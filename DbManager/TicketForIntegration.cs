@@ -97,11 +97,12 @@ namespace DbManager.PATCH
             UpdateDate = now
         };
 
-        /// <summary>The unconfirmed sell document of the ticket's day, created in the register's warehouse when missing.</summary>
+        /// <summary>The unconfirmed sell document of the ticket's day and the register's warehouse, created when missing.</summary>
         private static Documents daySellDocument(DatabaseEntities db, Tickets ticket, long cashId, string createdBy, long now)
         {
             var day = new DateTime(ticket.Date).Date.Ticks;
-            var doc = db.Documents.FirstOrDefault(d => d.Type == MyCRMConstants.DocTypeVenduto && d.Date == day && !d.Confirmed);
+            var warehouseId = db.CashBarrier.Where(c => c.ID == cashId).Select(c => c.WarehouseId).Single() ?? 0;
+            var doc = db.Documents.FirstOrDefault(d => d.Type == MyCRMConstants.DocTypeVenduto && d.Date == day && d.WarehouseId == warehouseId && !d.Confirmed);
             if (doc != null) return doc;
 
             DbManager.Instance(out Interfaces.IDbNumerations numerations);
@@ -110,7 +111,7 @@ namespace DbManager.PATCH
                 Type = MyCRMConstants.DocTypeVenduto,
                 Date = day,
                 Code = numerations.TakeValue(NumerationType.DocumentsClientSell).GetNumerationCode(),
-                WarehouseId = db.CashBarrier.Where(c => c.ID == cashId).Select(c => c.WarehouseId).Single() ?? 0,
+                WarehouseId = warehouseId,
                 CreatedBy = createdBy,
                 CreationDate = now,
                 UpdateBy = createdBy,

@@ -29,6 +29,7 @@ namespace Tests
             GlobalServerProperty.Instance().ServerType = ServerType.Server;
             GlobalServerProperty.Instance().InMaintenance = false;
             ServerConfigProperty.Instance().LastForceCouponExpired = 0;
+            ServerConfigProperty.Instance().LastForceGiftCardExpired = 0;
         }
 
         protected static void Sql(string database, string sql, Action<string> withFirstValue = null, params (string, object)[] values)

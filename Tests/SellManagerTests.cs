@@ -88,15 +88,21 @@ namespace Tests
         [Fact]
         public void TillCashOperationsAreStoredAgainstTheSellDocumentOfTheirDay()
         {
-            Add(importNerpCash(), new Warehouses(), register("one", 1));
-            AddTill(new CashOperations { ID = 1, OperationType = 2, CashVariation = 10, TotalVariation = 10, CreationDate = Yesterday + TimeSpan.TicksPerHour * 14, Operator = "ann" },
-                new CashOperations { ID = 2, OperationType = 3, CashVariation = -4, TotalVariation = -4, CreationDate = Yesterday + TimeSpan.TicksPerHour * 15 });
+            // Sell documents of another warehouse on the operations' days, and of this one only on a later day.
+            var dayBefore = Yesterday - TimeSpan.TicksPerDay;
+            Add(importNerpCash(), new Warehouses(), new Warehouses(), register("one", 1),
+                new Documents { Type = MyCRMConstants.DocTypeVenduto, Date = Yesterday, WarehouseId = 2 },
+                new Documents { Type = MyCRMConstants.DocTypeVenduto, Date = dayBefore, WarehouseId = 2 },
+                new Documents { Type = MyCRMConstants.DocTypeVenduto, Date = Today, WarehouseId = 1 });
+            AddTill(new Tickets { ID = 1, CashID = 1, Code = 101, Date = Yesterday + TimeSpan.TicksPerHour * 9, Total = 1, PaymentCash = 1 },
+                new CashOperations { ID = 1, OperationType = 2, CashVariation = 10, TotalVariation = 10, CreationDate = Yesterday + TimeSpan.TicksPerHour * 14, Operator = "ann" },
+                new CashOperations { ID = 2, OperationType = 3, CashVariation = -4, TotalVariation = -4, CreationDate = dayBefore + TimeSpan.TicksPerHour * 15 });
             Start(new SellManager());
 
             WaitFor(() => Read(db => db.CashOperations.Count()) == 2);
-            var doc = Read(db => db.Documents.Single());
-            Assert.Equal(Yesterday, doc.Date);
-            Assert.Equal(new[] { (1L, 1L, doc.ID, 10.0, "ann"), (1L, 2L, doc.ID, -4.0, null) },
+            long docOf(long day) => Read(db => db.Documents.Single(d => d.Date == day && d.WarehouseId == 1).ID);
+            Assert.Equal(docOf(Yesterday), Read(db => db.DocumentsTickets.Single().DocumentID));
+            Assert.Equal(new[] { (1L, 1L, docOf(Yesterday), 10.0, "ann"), (1L, 2L, docOf(dayBefore), -4.0, null) },
                 Read(db => db.CashOperations.OrderBy(c => c.ID).ToArray()).Select(c => (c.CashID, c.CashOperationID, c.DocumentID, c.CashVariation, c.Operator)));
         }
 
@@ -131,7 +137,7 @@ namespace Tests
             var cutOff = new DateTime(DateTime.Today.Year - 1, DateTime.Today.Month, DateTime.Today.Day).Ticks;
             Add(importNerpCash(), new Warehouses(), register("one", 1),
                 coupon("old", cutOff - 1), coupon("atCutOff", cutOff), coupon("minTotalAtCutOff", cutOff, 0, 10), coupon("consumed", cutOff - 1, consumed: true),
-                new GiftCards { ValidityTo = Today - 1 }, new GiftCards { ValidityTo = Today + 1 }, new GiftCards { ValidityTo = Today - 1, Closed = true });
+                new GiftCards { ValidityFrom = Today - TimeSpan.TicksPerDay * 30, ValidityTo = Today - 1 }, new GiftCards { ValidityTo = Today + 1 }, new GiftCards { ValidityTo = Today - 1, Closed = true });
             Start(new SellManager());
 
             WaitFor(() => Read(db => db.GiftCards.Any(g => g.Expired)) && Read(db => db.Coupons.Any(c => c.Expired == true)));

@@ -303,18 +303,18 @@ namespace Server.SF_SellManager
                     }
 
                     // Resumes after the highest CashOperationID already stored for this register,
-                    // taking one operation per call.
-                    CashOperations cashOp = cashDb.CashOperations.AsNoTracking().Where(w => w.ID > lastCashOpID).FirstOrDefault();
+                    // taking the lowest next operation per call.
+                    CashOperations cashOp = cashDb.CashOperations.AsNoTracking().Where(w => w.ID > lastCashOpID).OrderBy(o => o.ID).FirstOrDefault();
                     if (cashOp != null && cashOp.ID > 0)
                     {
                         // The operation time is cut to midnight of its day. For example, an
                         // operation at 14:30 looks for sell documents dated from 00:00 of that
                         // day.
                         long dateTruncTick = cashOp.CreationDate.ToDateTime().Date.Ticks;
-                        // Attaches the operation to the earliest sell document dated on or after
-                        // that day, preferring the highest ID when several share the same date. A
+                        // Attaches the operation to the sell document of that day and of the
+                        // register's warehouse, preferring the highest ID when several exist. A
                         // new one is created only if none exists.
-                        long docID = db.Documents.AsNoTracking().Where(w => w.Date >= dateTruncTick && w.Type == (int)MyCRMConstants.DocTypeVenduto).OrderBy(o => o.Date).ThenByDescending(o => o.ID).Select(s => s.ID).FirstOrDefault();
+                        long docID = db.Documents.AsNoTracking().Where(w => w.Date == dateTruncTick && w.WarehouseId == cash._WarehouseId && w.Type == (int)MyCRMConstants.DocTypeVenduto).OrderBy(o => o.Date).ThenByDescending(o => o.ID).Select(s => s.ID).FirstOrDefault();
                         if (docID == 0)
                         {
                             docID = getOrAddSellDoc(db, dateTruncTick, cash._WarehouseId.Value, createdBy, dateNow).ID;
@@ -497,13 +497,13 @@ namespace Server.SF_SellManager
 
                     long lastForceExpirationCoupon = ServerConfigProperty.Instance().LastForceCouponExpired;
                     // The timestamp is overwritten before the query runs, on every call, once per
-                    // online register. checkNerpCashGiftCard reads and overwrites the same
-                    // property right after this.
+                    // online register. checkNerpCashGiftCard keeps its own timestamp.
                     ServerConfigProperty.Instance().LastForceCouponExpired = dateTimeNow.Ticks;
 
                     // The cutoff is midnight of the same day one year ago. For example, running on
-                    // 15 March 2024 gives 15 March 2023 00:00.
-                    var dateCheck = new DateTime(dateTimeNow.Year - 1, dateTimeNow.Month, dateTimeNow.Day).Date.Ticks;
+                    // 15 March 2024 gives 15 March 2023 00:00, and 29 February 2024 gives 28
+                    // February 2023.
+                    var dateCheck = dateTimeNow.Date.AddYears(-1).Ticks;
                     // Coupons with a value and no minimum total expire when ValidTo is strictly
                     // before the cutoff. Zero-value coupons with a minimum total also expire when
                     // ValidTo is exactly the cutoff.
@@ -536,10 +536,10 @@ namespace Server.SF_SellManager
                     //Gift card da scandenza data oltre scandenza da considerarsi SCADUTO
                     var dateTimeNow = DateTime.Now;
 
-                    // Because checkNerpCashCoupons has just set this property, the value read here
-                    // is that call's time, not the previous pass.
-                    long lastForceExpirationCoupon = ServerConfigProperty.Instance().LastForceCouponExpired;
-                    ServerConfigProperty.Instance().LastForceCouponExpired = dateTimeNow.Ticks;
+                    // The gift cards keep their own timestamp of the previous check, apart from
+                    // the one checkNerpCashCoupons has just set.
+                    long lastForceExpirationCoupon = ServerConfigProperty.Instance().LastForceGiftCardExpired;
+                    ServerConfigProperty.Instance().LastForceGiftCardExpired = dateTimeNow.Ticks;
 
                     // The gift card cutoff is today's midnight, so only cards whose ValidTo lies
                     // before today are considered.
@@ -565,9 +565,9 @@ namespace Server.SF_SellManager
 
         private Documents getOrAddSellDoc(DatabaseEntities db, long dateMainDoc, long warehouseId, string createdBy, long dateNowTick)
         {
-            // Reuses any unconfirmed sell document for exactly this day. It matches on type, date
-            // and confirmation only.
-            Documents doc = db.Documents.Where(w => w.Type == (int)MyCRMConstants.DocTypeVenduto && w.Date == dateMainDoc && w.Confirmed == false).FirstOrDefault();
+            // Reuses any unconfirmed sell document for exactly this day and warehouse. It matches
+            // on type, date, warehouse and confirmation only.
+            Documents doc = db.Documents.Where(w => w.Type == (int)MyCRMConstants.DocTypeVenduto && w.Date == dateMainDoc && w.WarehouseId == warehouseId && w.Confirmed == false).FirstOrDefault();
             if (doc == null || doc.ID == 0)
             {
                 DbManager.DbManager.Instance(out IDbNumerations dbNumerations);

@@ -109,15 +109,17 @@ namespace Tests
         [Fact]
         public void TillCouponsBecomeCouponsAndConsumedOnesAreMarked()
         {
-            Add(importNerpCash(), new Warehouses(), register("one", 1), register("two", 2, "two.invalid"), new Coupons { Code = "C0", Consumed = false, Value = 3 });
+            Add(importNerpCash(), new Warehouses(), register("one", 1), register("two", 2, "two.invalid"), new Coupons { Code = "C0", Consumed = false, Value = 3 },
+                new Coupons { Code = "C2", Consumed = false, Value = 1 });
             tillTickets();
             var consumingDate = DateTime.Today.AddHours(12);
-            // C0 is consumed by the second ticket, imported on a later round than the first one.
+            // C0 is consumed by the second ticket, imported on a later round than the first one, which consumes C2.
             AddTill(new CouponsToSend { Code = "C1", TicketNoProducer = "101", Value = 5, ValidTo = Today + TimeSpan.TicksPerDay * 30 },
-                new CouponConsumed { CouponCode = "C0", TicketConsumer = 2, ConsumingDate = consumingDate.Ticks });
+                new CouponConsumed { CouponCode = "C0", TicketConsumer = 2, ConsumingDate = consumingDate.Ticks },
+                new CouponConsumed { CouponCode = "C2", TicketConsumer = 1 });
             Start(new SellManager());
 
-            WaitFor(() => Read(db => db.Coupons.Count()) == 2 && Read(db => db.Coupons.Single(c => c.Code == "C0").Consumed == true));
+            WaitFor(() => Read(db => db.Coupons.Count()) == 3 && Read(db => db.Coupons.Count(c => c.Consumed == true)) == 2);
             var producer = Read(db => db.DocumentLines.Single(l => l.LineType == (int)ItemLineType.Coupon).ID);
             var consumer = Read(db => db.DocumentLines.Single(l => l.TicketNo == "102" && l.LineType == (int)ItemLineType.Normal).ID);
             var c1 = Read(db => db.Coupons.Single(c => c.Code == "C1"));

@@ -427,6 +427,7 @@ namespace Server.SF_SellManager
                             if (coupons.Count > 0)
                             {
                                 bool isUpdated = false;
+                                List<long> ticketsNotImported = new List<long>();
                                 foreach (long id in cts.Select(s => s.TicketConsumer).Distinct())
                                 {
                                     long? ticketConsumerNo = cashDb.Tickets.AsNoTracking().Where(w => w.ID == id).Select(s => s.Code).SingleOrDefault();
@@ -459,16 +460,18 @@ namespace Server.SF_SellManager
                                             updateCpUse(code, consumingDate);
                                         }
                                     }
+                                    else
+                                        ticketsNotImported.Add(id);
                                 }
 
                                 // Source rows are deleted only when at least one coupon was
                                 // updated. Otherwise they stay on the till and are read again on
-                                // every pass.
+                                // every pass, as do the rows of tickets not imported yet.
                                 if (isUpdated)
                                 {
                                     db.SaveAllChanges(true);
                                     if (maxId.HasValue)
-                                        cashDb.CouponConsumed.Where(w => w.ID <= maxId && !(w.Inserted == true)).DeleteFromQuery();
+                                        cashDb.CouponConsumed.Where(w => w.ID <= maxId && !(w.Inserted == true) && !ticketsNotImported.Contains(w.TicketConsumer)).DeleteFromQuery();
 
                                     return true;
                                 }

@@ -327,8 +327,7 @@ namespace SF.BalanceManager
                 }
                 else
                 {
-                    if (File.Exists(fileInfo.FullName))
-                        moveFileError(fileInfo.FullName);
+                    moveFileError(fileInfo.FullName);
 
                     Logger.Error($"Import BOX {fileInfo.Name} failed for invalid total");
 
@@ -349,8 +348,7 @@ namespace SF.BalanceManager
                 Logger.Error(ex);
                 // Any exception sets the file aside as an error, so a file that throws is not read
                 // on the next pass.
-                if (File.Exists(fileInfo.FullName))
-                    moveFileError(fileInfo.FullName);
+                moveFileError(fileInfo.FullName);
             }
          
         }
@@ -470,8 +468,7 @@ namespace SF.BalanceManager
                 }
                 else
                 {
-                    if (File.Exists(fileInfo.FullName))
-                        moveFileError(fileInfo.FullName);
+                    moveFileError(fileInfo.FullName);
 
                     Logger.Error($"Import BOX {fileInfo.Name} failed for invalid total");
 
@@ -492,8 +489,7 @@ namespace SF.BalanceManager
             catch (Exception ex)
             {
                 Logger.Error(ex);
-                if (File.Exists(fileInfo.FullName))
-                    moveFileError(fileInfo.FullName);
+                moveFileError(fileInfo.FullName);
             }
 
         }
@@ -501,8 +497,9 @@ namespace SF.BalanceManager
         private void moveFileError(string filePath)
         {
             // Appends a ten-digit year-to-minute stamp and ".err". The file no longer ends in
-            // ".box", so the import skips it.
-            File.Move(filePath, filePath + $"_{DateTime.Now:yyMMddHHmm}.err");
+            // ".box", so the import skips it. A file already set aside is left as it is.
+            if (File.Exists(filePath))
+                File.Move(filePath, filePath + $"_{DateTime.Now:yyMMddHHmm}.err");
         }
 
         private void runBalancesCheck()
